@@ -201,7 +201,7 @@ namespace WePrint
                 try
                 {
                     StreamReader reader = new StreamReader(ConfigFile);
-                    string[] lines = reader.ReadToEnd().Split(new string[] { "\r", "\n", ";" }, StringSplitOptions.RemoveEmptyEntries);
+                    string[] lines = reader.ReadToEnd().Split(new string[] { "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries);
                     foreach(string _line in lines)
                     {
                         if (_line[0] != ';' && _line[0] != '#' && _line[0] != '/')
