@@ -18,7 +18,7 @@ namespace WePrint.Tests
 {
     // A temporary config folder for this process and the exe it starts, and a web server on 127.0.0.1
     // that notes each path asked for and answers every request with a red picture.
-    public class Local
+    public class Local : IDisposable
     {
         internal readonly string Folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         internal readonly List<string> Requests = new List<string>();
@@ -45,6 +45,13 @@ namespace WePrint.Tests
             Listener.Prefixes.Add(Url);
             Listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        // The config file is beside the folder, not in it: the code adds "\\weprint.conf" to the folder's path.
+        public void Dispose()
+        {
+            Directory.Delete(Folder, true);
+            File.Delete(Folder + "\\" + "weprint.conf");
         }
 
         void Serve()
@@ -130,8 +137,10 @@ namespace WePrint.Tests
             string pdfFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
             string page = Path.Combine(Local.Folder, "page");
             DateTime started = DateTime.Now;
-            Assert.True(RunUntil(() => Directory.Exists(pdfFolder) && Directory.GetFiles(pdfFolder, "*.pdf")
-                .Any(pdf => File.GetLastWriteTime(pdf) >= started && Rasterise(pdf, page)), "weprint://print", Local.Url + "picture.png"));
+            string printed = null;
+            Assert.True(RunUntil(() => Directory.Exists(pdfFolder) && (printed = Directory.GetFiles(pdfFolder, "*.pdf")
+                .FirstOrDefault(pdf => File.GetLastWriteTime(pdf) >= started && Rasterise(pdf, page))) != null, "weprint://print", Local.Url + "picture.png"));
+            File.Delete(printed);
             using (Bitmap bitmap = new Bitmap(page + ".png"))
             {
                 Assert.Equal(Color.Red.ToArgb(), bitmap.GetPixel(10, 10).ToArgb());
