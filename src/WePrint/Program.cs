@@ -64,7 +64,7 @@ namespace WePrint
                         }
                         _protocol.SetValue("", "URL:WePrint Protocol", RegistryValueKind.ExpandString);
                         _protocol.SetValue("URL Protocol", Application.ExecutablePath, RegistryValueKind.ExpandString);
-                        _command.SetValue("", Application.ExecutablePath + " %1", RegistryValueKind.ExpandString);
+                        _command.SetValue("", "\"" + Application.ExecutablePath + "\" %1", RegistryValueKind.ExpandString);
                         isAuthed = true;
                     }
                     catch (UnauthorizedAccessException)

@@ -87,7 +87,7 @@ namespace WePrint.Tests
             File.Delete(ConfigFile);
             Registry.ClassesRoot.DeleteSubKeyTree("weprint", false);
             Assert.True(RunUntil(() => Command() != null));
-            Assert.Equal(Exe + " %1", Command());
+            Assert.Equal("\"" + Exe + "\" %1", Command());
             using (RegistryKey key = Registry.ClassesRoot.OpenSubKey("weprint"))
             {
                 Assert.Equal(Exe, key.GetValue("URL Protocol"));
