@@ -90,7 +90,7 @@ namespace WePrint
                     {
                         try
                         {
-                            bool RetHtml = new WebClient().DownloadString(ProtocolData) == "true" ? true : false;
+                            new WebClient().DownloadString(ProtocolData);
                         }
                         catch { }
                     }
